@@ -18,4 +18,15 @@ internal static partial class CommittedCache
             hashes = hashes.Concat(bootstrap.Chunks.Select(c => c.Sha256)).Append(bootstrap.Sha256);
         RemoveHashes(root, hashes);
     }
+
+    internal static void RemoveHashes(string root, IEnumerable<string> hashes)
+    {
+        // Only well-formed hashes become file names; removal is best effort, since a leftover
+        // object only wastes space.
+        foreach (var hash in hashes.Where(Paths.IsHash).Distinct())
+        {
+            try { var blob = ClientUpdater.Blob(root, hash); if (File.Exists(blob)) File.Delete(blob); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateException) { }
+        }
+    }
 }
