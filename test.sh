@@ -1,5 +1,19 @@
 #!/usr/bin/env bash
-# Builds every project and runs every test.
+# Builds every project and runs every test: the updater's xunit tests, then the launcher's own
+# --self-test and --lifecycle-test under Mono and Xvfb, printing the JSON each writes.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet test IxteRio.slnx
+dotnet build IxteRio.slnx
+dotnet test IxteRio.slnx --no-build
+exe=001_Titan/bin/Debug/net48/Jaldemex.exe
+work=$(mktemp -d)
+mkdir "$work/profile"
+status=0
+JALDEMEX_TEST_REPORT="$work/self-test.json" xvfb-run -a mono "$exe" --self-test || status=1
+cat "$work/self-test.json" || status=1
+echo
+JALDEMEX_TEST_PROFILE="$work/profile" xvfb-run -a mono "$exe" --lifecycle-test || status=1
+cat "$work/profile/lifecycle-result.json" || status=1
+echo
+rm -rf "$work"
+exit $status

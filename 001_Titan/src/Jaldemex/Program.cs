@@ -35,7 +35,7 @@ namespace Jaldemex {
                 // window are skipped and only the first match is used.
                 foreach (var process in Process.GetProcessesByName(LauncherEdition.ProcessName))
                     using (process)
-                        if (process.Id != Environment.ProcessId && process.MainWindowHandle != 0) {
+                        if (process.Id != Environment.ProcessId && process.MainWindowHandle != IntPtr.Zero) {
                             // 9 is SW_RESTORE, which un-minimizes before the window is focused.
                             ShowWindow(process.MainWindowHandle, 9);
                             SetForegroundWindow(process.MainWindowHandle);

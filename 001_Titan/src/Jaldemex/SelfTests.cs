@@ -47,7 +47,7 @@ namespace Jaldemex {
                 // Latin1 keeps the byte-for-byte encoding of the INI; unknown keys must survive
                 // rewriting.
                 var source = Encoding.Latin1.GetBytes("[Options]\r\nUnknown=keep\r\nMusicVolume=4\r\n[Language]\r\nSelected=POR\r\n");
-                var prefs = new GamePreferences(PrimaryWidth: 1920, PrimaryHeight: 1080, FpsMode: 2, Language: "ENG", Window: 2, Tutorials: 3, SoundVolume: 8, MusicVolume: 6, SoundEnabled: true, MusicEnabled: true, TutorialsEnabled: true, AdvancedVideo: true);
+                var prefs = new GamePreferences(Width: 1920, Height: 1080, FpsIndex: 2, Language: "ENG", WindowMode: 2, Quality: 3, Music: 8, Effects: 6, VSync: true, ShowFps: true, MuteInBackground: true, EnhancedGraphics: true);
                 var configured = Encoding.Latin1.GetString(GameSettings.Configure(source, prefs));
                 Check(configured.Contains("Unknown=keep") && configured.Contains("MusicVolume=8") && configured.Contains("Selected=ENG") && configured.Contains("FpsLimit=2"), "Configuração TITAN preserva outras chaves");
                 var ixterio = Path.Combine(root, "IxteRio");
