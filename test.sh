@@ -1,14 +1,16 @@
 #!/usr/bin/env bash
-# Builds every project and runs every test: the updater's xunit tests, then the launcher's own
-# --self-test and --lifecycle-test under Mono and Xvfb, printing the JSON each writes.
+# Builds every project and runs every test: the updater's xunit tests, the launcher's xunit tests and
+# its own --self-test and --lifecycle-test under Mono and Xvfb, printing the JSON each writes.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build IxteRio.slnx
-dotnet test IxteRio.slnx --no-build
+dotnet test 002_IxteRioUpdater/tests --no-build
 exe=001_Titan/bin/Debug/net48/Jaldemex.exe
 work=$(mktemp -d)
 mkdir "$work/profile"
 status=0
+xunit="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+xvfb-run -a mono "$xunit" 001_Titan/tests/bin/Debug/net48/Jaldemex.Tests.dll || status=1
 JALDEMEX_TEST_REPORT="$work/self-test.json" xvfb-run -a mono "$exe" --self-test || status=1
 cat "$work/self-test.json" || status=1
 echo

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -9,8 +10,11 @@ namespace Jaldemex {
     /// </summary>
     internal sealed class HubWindow : Form {
         private const string PageHost = "hub.jaldemex.example";
+        private const string PokemonSite = "https://melnedor.example/";
         private readonly WebView2 view = new() { Dock = DockStyle.Fill };
+        private readonly HubPreferences preferences = HubPreferences.Read();
         private FormWindowState lastState;
+        private Form? gameWindow;
 
         internal bool ReadyForLifecycleTest { get; private set; }
 
@@ -53,7 +57,59 @@ namespace Jaldemex {
                 ReadyForLifecycleTest = true;
                 PostVisibility();
             };
+            view.CoreWebView2.WebMessageReceived += async (_, e) => await Command(e.WebMessageAsJson);
             view.CoreWebView2.Navigate($"https://{PageHost}/index.html");
+        }
+
+        private async Task Command(string json) {
+            using var message = JsonDocument.Parse(json);
+            var root = message.RootElement;
+            var game = root.GetProperty("game").GetString() ?? "";
+            // The page may only command this edition's games.
+            if (!LauncherEdition.Allows(game)) return;
+            switch (root.GetProperty("type").GetString()) {
+                case "play":
+                    await Play();
+                    break;
+                case "link":
+                    // Mono's shell execute gives up on a URL even where xdg-open is found, so off
+                    // Windows the system browser is reached through xdg-open itself.
+                    var link = GameLinks.For(game, root.GetProperty("kind").GetString() ?? "");
+                    var start = Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(link) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + link + "\"");
+                    Process.Start(start)?.Dispose();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Shows the game's site in a window of its own, whose web view keeps to that site and has
+        /// its own browser data; the size the player leaves it at is kept.
+        /// </summary>
+        private async Task Play() {
+            if (gameWindow is { IsDisposed: false }) {
+                gameWindow.Activate();
+                return;
+            }
+            var gameView = new WebView2 { Dock = DockStyle.Fill };
+            var game = gameWindow = new Form { Text = LauncherEdition.Name, StartPosition = FormStartPosition.Manual, ClientSize = new Size(preferences.PokemonWidth, preferences.PokemonHeight) };
+            var work = Screen.FromControl(this).WorkingArea;
+            game.Bounds = ConstrainLibraryBounds(new Rectangle(work.X + (work.Width - game.Width) / 2, work.Y + (work.Height - game.Height) / 2, game.Width, game.Height), work);
+            game.Controls.Add(gameView);
+            var size = gameView.Size;
+            game.Resize += (_, _) => {
+                if (game.WindowState == FormWindowState.Normal) size = gameView.Size;
+            };
+            game.FormClosed += (_, _) => {
+                if (size == new Size(preferences.PokemonWidth, preferences.PokemonHeight)) return;
+                preferences.PokemonWidth = size.Width;
+                preferences.PokemonHeight = size.Height;
+                preferences.Write();
+            };
+            game.Show(this);
+            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(HubFiles.Base, "PokemonWebView2"));
+            await gameView.EnsureCoreWebView2Async(environment);
+            gameView.CoreWebView2.NavigationStarting += (_, e) => e.Cancel = !AllowedPokemon(e.Uri);
+            gameView.CoreWebView2.Navigate(PokemonSite);
         }
 
         // The opening plays only while the window can be seen.
