@@ -19,7 +19,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private CoreWebView2Environment(string userDataFolder) => UserDataFolder = userDataFolder;
 
-        public string UserDataFolder { get; }
+        internal string UserDataFolder { get; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null) =>
             Task.FromResult(new CoreWebView2Environment(Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2"))));
