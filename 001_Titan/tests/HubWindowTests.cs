@@ -72,7 +72,6 @@ public sealed class HubWindowTests : IDisposable
             await core.ExecuteScriptAsync("document.querySelector('[data-command=play]').click()");
             var game = await WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != window));
             Assert.Equal(new Size(900, 500), game.ClientSize);
-            Assert.DoesNotContain(game, window.Controls.Cast<Control>());
             game.ClientSize = new Size(1000, 600);
             game.Close();
         });

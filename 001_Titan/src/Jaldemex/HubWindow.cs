@@ -23,7 +23,6 @@ namespace Jaldemex {
             StartPosition = FormStartPosition.Manual;
             var work = Screen.PrimaryScreen.WorkingArea;
             Bounds = ConstrainLibraryBounds(new Rectangle(work.X + (work.Width - 1280) / 2, work.Y + (work.Height - 800) / 2, 1280, 800), work);
-            lastState = WindowState;
             Controls.Add(view);
             Load += async (_, _) => await OpenPage();
             Shown += (_, _) => PostVisibility();
