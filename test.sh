@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build IxteRio.slnx
 dotnet test 002_IxteRioUpdater/tests --no-build
-exe=001_Titan/bin/Debug/net48/Jaldemex.exe
+exe="001_Titan/bin/Debug/net48/MELNEDOR Launcher.exe"
 work=$(mktemp -d)
 mkdir "$work/profile"
 status=0
