@@ -78,4 +78,18 @@ public sealed class HubWindowTests : IDisposable
         var saved = HubPreferences.Read();
         Assert.Equal((1000, 600, LauncherEdition.DefaultGame), (saved.PokemonWidth, saved.PokemonHeight, saved.Selected));
     }
+
+    [Fact]
+    public void ClosingTheGameWhileItLoadsLeavesNoBrowserOpen()
+    {
+        var folder = "--user-data-dir=" + Path.Combine(profile, "PokemonWebView2");
+        WithHub(async (window, core) => {
+            await core.ExecuteScriptAsync("document.querySelector('[data-command=play]').click()");
+            (await WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != window))).Close();
+            await Task.Delay(8000);
+        });
+        Assert.DoesNotContain(Directory.GetDirectories("/proc"), process => {
+            try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains(folder); } catch (Exception) { return false; }
+        });
+    }
 }

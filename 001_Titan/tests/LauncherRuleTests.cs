@@ -62,8 +62,9 @@ public sealed class ClientSettingsStoreTests : IDisposable
     {
         File.WriteAllText(Options, "WindowMode:2\r\n");
         Assert.Throws<InvalidDataException>(() => Store().Load(true));
+        File.WriteAllText(Path.Combine(root, "Data", "Sound", "Option.ini"), "[Sound]\r\nMasterMute=1\r\n");
         var settings = Store().Load(false).Settings;
-        Assert.Equal((ClientVideoSettings.Default.Resolution, 2), (settings.Resolution, settings.WindowMode));
+        Assert.Equal((ClientVideoSettings.Default.Resolution, 2, (bool?)null), (settings.Resolution, settings.WindowMode, settings.SoundOn));
     }
 
     [Fact]

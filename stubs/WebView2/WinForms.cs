@@ -19,6 +19,14 @@ namespace Microsoft.Web.WebView2.WinForms
             this.environment = environment ?? await CoreWebView2Environment.CreateAsync();
             var ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
             page = await this.environment.OpenPage(RectangleToScreen(ClientRectangle));
+            // A control disposed while its page opened closes that page again and fails, as
+            // WebView2 does.
+            if (IsDisposed)
+            {
+                await this.environment.ClosePage(page);
+                page = null;
+                throw new ObjectDisposedException(nameof(WebView2));
+            }
             CoreWebView2 = await CoreWebView2.CreateAsync(page, ui);
         }
 

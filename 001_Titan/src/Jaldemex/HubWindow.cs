@@ -106,7 +106,9 @@ namespace Jaldemex {
             };
             game.Show(this);
             var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(HubFiles.Base, "PokemonWebView2"));
-            await gameView.EnsureCoreWebView2Async(environment);
+            // The player may close the window while its web view still opens; then nothing is left
+            // to show.
+            try { await gameView.EnsureCoreWebView2Async(environment); } catch (Exception) when (gameView.IsDisposed) { return; }
             gameView.CoreWebView2.NavigationStarting += (_, e) => e.Cancel = !AllowedPokemon(e.Uri);
             gameView.CoreWebView2.Navigate(PokemonSite);
         }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace IxteRio.Launcher;
@@ -36,7 +37,9 @@ internal sealed class ClientSettingsStore(string root, string backupFolder, INat
             if (line is not null && int.TryParse(line[(line.IndexOf(':') + 1)..].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value)) return value;
             return strict ? throw new InvalidDataException("LauncherOption.if não tem um valor válido para " + key + ".") : fallback;
         }
-        bool? mute = sound is null ? null : JsonNode.Parse(sound)?["MasterMute"]?.GetValue<bool>();
+        bool? mute;
+        try { mute = sound is null ? null : JsonNode.Parse(sound)?["MasterMute"]?.GetValue<bool>(); }
+        catch (Exception error) when (!strict && error is JsonException or InvalidOperationException) { mute = null; }
         NativeRegistryValue language = registry.Read().Language;
         ClientVideoSettings defaults = ClientVideoSettings.Default;
         ClientVideoSettings settings = new(
