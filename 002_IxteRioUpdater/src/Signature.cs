@@ -23,10 +23,9 @@ internal static class Signature {
         // The bootstrap zip must match the signed list: 22 bytes is the smallest valid zip, and
         // the expanded size and count must equal the bootstrap files.
         if (package is not null && (package.Format != "zip" || !Paths.IsHash(package.Sha256) || package.Size is < 22 or > 68719476736 || package.Object != "objects/" + package.Sha256 || package.ExpandedSize != release.Files.Where(ClientUpdater.InBootstrap).Sum(f => f.Size) || package.FileCount != release.Files.Count(ClientUpdater.InBootstrap))) throw new UpdateException("InvalidManifest", "Pacote inicial nao corresponde ao manifesto assinado.");
-        var chunked = release.BootstrapPackage;
         // Chunks must follow each other with no gap or overlap and add up exactly to the package
         // size, so a resume can check each range on its own.
-        if (chunked is not null) { if (chunked.Chunks == null || chunked.Chunks.Count is < 1 or > 2048) throw new UpdateException("InvalidManifest", "Indice de retomada do pacote invalido."); long next = 0; foreach (var chunk in chunked.Chunks) { if (chunk.Offset != next || chunk.Size is < 1 or > 67108864 || !Paths.IsHash(chunk.Sha256)) throw new UpdateException("InvalidManifest", "Intervalo do pacote invalido."); checked { next += chunk.Size; } } if (next != chunked.Size) throw new UpdateException("InvalidManifest", "Intervalos nao cobrem o pacote completo."); }
+        if (package is not null) { if (package.Chunks == null || package.Chunks.Count is < 1 or > 2048) throw new UpdateException("InvalidManifest", "Indice de retomada do pacote invalido."); long next = 0; foreach (var chunk in package.Chunks) { if (chunk.Offset != next || chunk.Size is < 1 or > 67108864 || !Paths.IsHash(chunk.Sha256)) throw new UpdateException("InvalidManifest", "Intervalo do pacote invalido."); checked { next += chunk.Size; } } if (next != package.Size) throw new UpdateException("InvalidManifest", "Intervalos nao cobrem o pacote completo."); }
         return release;
     }
     /// <summary>
