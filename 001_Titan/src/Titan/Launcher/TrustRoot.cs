@@ -1,6 +1,6 @@
 namespace Titan.Launcher;
 
-internal static class Artwork
+internal static class TrustRoot
 {
     internal static string TrustedPublicKey() => Jaldemex.HubFiles.Resource("titan.pem");
 }
