@@ -4,13 +4,13 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build IxteRio.slnx
-dotnet test 002_IxteRioUpdater/tests --no-build
-exe="001_Titan/bin/Debug/net48/MELNEDOR Launcher.exe"
+dotnet test IxteRio.Updater/tests --no-build
+exe="Jaldemex/bin/Debug/net48/MELNEDOR Launcher.exe"
 work=$(mktemp -d)
 mkdir "$work/profile"
 status=0
 xunit="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-xvfb-run -a mono "$xunit" 001_Titan/tests/bin/Debug/net48/Jaldemex.Tests.dll || status=1
+xvfb-run -a mono "$xunit" Jaldemex/tests/bin/Debug/net48/Jaldemex.Tests.dll || status=1
 JALDEMEX_TEST_REPORT="$work/self-test.json" xvfb-run -a mono "$exe" --self-test || status=1
 cat "$work/self-test.json" || status=1
 echo
