@@ -101,8 +101,7 @@ namespace Microsoft.Web.WebView2.Core
             window.chrome = window.chrome || {};
             window.chrome.webview = {
                 postMessage: message => window.__webview2Post(JSON.stringify(message)),
-                addEventListener: (type, listener) => { if (type === 'message') listeners.push(listener); },
-                removeEventListener: (type, listener) => { const i = listeners.indexOf(listener); if (i >= 0) listeners.splice(i, 1); }
+                addEventListener: (type, listener) => { if (type === 'message') listeners.push(listener); }
             };
             window.__webview2Receive = json => { const event = { data: JSON.parse(json) }; listeners.slice().forEach(listener => listener(event)); };
         })();";
